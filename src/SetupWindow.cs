@@ -221,7 +221,7 @@ internal sealed class SetupWindow : Form {
             // A failed shortcut does not undo the installation. installed is already true, and
             // only the status text changes.
             try {
-                string shortcut = null;
+                string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify), "Most Wanted - Online.url");
                 Setup.Shortcut(game, shortcut);
                 status.Text = T("Установка завершена. Открой «Most Wanted - Online» с рабочего стола.", "Installation complete. Open the Most Wanted - Online desktop shortcut.");
             } catch (Exception) {
