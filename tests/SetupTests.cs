@@ -30,6 +30,11 @@ public class SetupTests {
         return folder;
     }
 
+    private static string SavedLanguage(string game) {
+        string settings = Path.Combine(game, Setup.Settings);
+        return File.Exists(settings) ? File.ReadAllText(settings).Trim() : null;
+    }
+
     private static T Field<T>(SetupWindow window, string name) {
         return (T)typeof(SetupWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
     }
@@ -117,7 +122,7 @@ public class SetupTests {
             Assert.Equal("Installation complete. Open the Most Wanted - Online desktop shortcut.", Status(window));
             Assert.Equal("100%", Field<Label>(window, "progressLabel").Text);
             Assert.True(File.Exists(Path.Combine(game, Setup.Launcher)));
-            Assert.Equal("language=en", File.ReadAllText(Path.Combine(game, Setup.Settings)).Trim());
+            Assert.Equal("language=en", SavedLanguage(game));
             Assert.Contains("URL=" + new Uri(Path.Combine(game, Setup.Launcher)).AbsoluteUri, File.ReadAllLines(Path.Combine(desktop, "Most Wanted - Online.url")));
             Assert.Equal("Done", Field<Button>(window, "install").Text);
             Field<Button>(window, "install").PerformClick();
@@ -138,7 +143,7 @@ public class SetupTests {
             Install(window, game, english: false);
             // No desktop folder: the game is installed, and the window says so without a shortcut.
             Assert.Equal("Игра установлена. Ярлык создать не удалось. Открой Most Wanted - Online.exe в папке игры.", Status(window));
-            Assert.Equal("language=ru", File.ReadAllText(Path.Combine(game, Setup.Settings)).Trim());
+            Assert.Equal("language=ru", SavedLanguage(game));
         });
     }
 
@@ -167,7 +172,7 @@ public class SetupTests {
         OnWindow(game, window => Install(window, game, english: true));
         Assert.Equal("patched game", File.ReadAllText(Path.Combine(game, "speed.exe")));
         Assert.True(File.Exists(Path.Combine(game, Setup.Launcher)));
-        Assert.Equal("language=en", File.ReadAllText(Path.Combine(game, Setup.Settings)).Trim());
+        Assert.Equal("language=en", SavedLanguage(game));
     }
 
     [Fact]
@@ -194,6 +199,6 @@ public class SetupTests {
             Assert.True(copy.WaitForExit(60000));
             Assert.Equal(exitCode, copy.ExitCode);
         }
-        Assert.Equal(withGame, File.Exists(Path.Combine(game, Setup.Settings)) && File.ReadAllText(Path.Combine(game, Setup.Settings)).Trim() == "language=en");
+        Assert.Equal(withGame ? "language=en" : null, SavedLanguage(game));
     }
 }
