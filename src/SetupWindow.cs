@@ -134,7 +134,7 @@ internal sealed class SetupWindow : Form {
             g.DrawImage(art, area);
             // The gradient runs top to bottom from alpha 16 to 241, darkening the lower part where
             // the wordmark is drawn.
-            using (var overlay = new LinearGradientBrush(ClientRectangle, Color.FromArgb(16, 19, 20, 24), Color.FromArgb(241, 19, 20, 24), 90)) g.FillRectangle(overlay, ClientRectangle);
+            using (var overlay = new LinearGradientBrush(ClientRectangle, Color.FromArgb(16, Background), Color.FromArgb(241, Background), 90)) g.FillRectangle(overlay, ClientRectangle);
             using (var brush = new SolidBrush(Orange))
             using (var wordmark = new Font("Segoe UI", 25, FontStyle.Bold)) {
                 g.FillRectangle(brush, 0, 0, 4, Height);
